@@ -15,7 +15,7 @@ namespace VeldaNor
         /// </summary>
         public static async Task<object> Run(Func<object[], Task<object>> worker, params object[] args)
         {
-            var tcs = new TaskCompletionSource<object>();
+            var tcs = new TaskCompletionSource<object>(TaskCreationOptions.RunContinuationsAsynchronously);
             var thread = new Thread(() =>
             {
                 EventHandler idleHandler = null;

@@ -1,0 +1,10 @@
+namespace VeldaNor.UserInformationService {
+    using System.Runtime.Serialization;
+    
+    [DataContract]
+    public class JSONData {
+        
+        [DataMember]
+        public string json;
+    }
+}
