@@ -25,7 +25,7 @@ namespace VeldaNor
     {
         static string printerName = new PrinterSettings().PrinterName;
         static Packet job;
-        static string state = "None";
+        static string jobState = "None";
         static ChannelFactory<Iusageservice> usage = new ChannelFactory<Iusageservice>("*");
 
         public static void Start(int port)
@@ -88,19 +88,19 @@ namespace VeldaNor
                     return printerName = Find(p.data).PrinterName;
                 case Command.BeginPrint:
                     job = p;
-                    return state = "Begun";
+                    return jobState = "Begun";
                 case Command.EndPrint:
                     Open();
-                    state = "Failed";
+                    jobState = "Failed";
                     Printing.Print(job, printerName);
-                    state = "Printed";
-                    usage.CreateChannel().saveUsageInfo(Json(new { job.sender, printer = printerName, job.dataType, state }));
-                    return state;
+                    jobState = "Printed";
+                    usage.CreateChannel().saveUsageInfo(Json(new { job.sender, printer = printerName, job.dataType, state = jobState }));
+                    return jobState;
                 case Command.CancelPrint:
                     Open();
-                    return state = "Cancelled";
+                    return jobState = "Cancelled";
                 case Command.TrackPrint:
-                    return state;
+                    return jobState;
             }
             throw new ArgumentException("Unknown command.");
         }
@@ -113,7 +113,7 @@ namespace VeldaNor
 
         static void Open()
         {
-            if (state != "Begun") throw new InvalidOperationException("No open print job.");
+            if (jobState != "Begun") throw new InvalidOperationException("No open print job.");
         }
 
         static JSONData Json(object record)
