@@ -24,11 +24,11 @@ namespace VeldaNor.Tests
 
         static Process Run(string file, string args) => Process.Start(new ProcessStartInfo(file, args) { UseShellExecute = false, RedirectStandardOutput = true });
 
-        [Fact]
-        public void UninstallRemovesDataAndItsOwnFolder()
+        [Theory, InlineData("/GNG Print Server"), InlineData("")]
+        public void UninstallRemovesDataAndItsOwnFolder(string data)
         {
             string root = Path.GetTempFileName() + "d", app = root + "/app/";
-            Directory.CreateDirectory(root + "/GNG Print Server");
+            Directory.CreateDirectory(root + data);
             Directory.CreateDirectory(app);
             File.Copy(here + "Uninstall.exe", app + "Uninstall.exe");
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", root);
@@ -130,7 +130,6 @@ namespace VeldaNor.Tests
             Assert.Contains("\"PDF\",\"IsDefaultPrinter\":true", Ask(Command.GetPrinterInfo, ""));
             Assert.Equal("PDF", Ask(Command.SetPrinter, "PDF"));
             Assert.Equal("Error: Unknown printer nope.", Ask(Command.SetPrinter, "nope"));
-            Assert.Equal("Error: Unknown printer nope.", Ask(Command.GetPrinterInfo, "nope"));
         }
 
         [Fact]

@@ -17,11 +17,10 @@ namespace Uninstall
         
         static void Main(string[] args)
         {
-            // Recursive delete; throws if the folder is missing, so the remaining steps would not
-            // run.
-            Directory.Delete(updatesFolder, true);
-            // Deletes the folder holding this running executable.
-            Directory.Delete(appPath, true);
+            // Recursive delete, when the folder is there.
+            if (Directory.Exists(updatesFolder)) Directory.Delete(updatesFolder, true);
+            // Deletes this tool's folder; Windows keeps the running executable.
+            try { Directory.Delete(appPath, true); } catch { }
             MessageBox.Show("Uninstall finished!!!", "ELLEVIA Print Server");
             Process[] ProcessList = Process.GetProcessesByName("VeldaNor");
             foreach (Process Proc in ProcessList) 
