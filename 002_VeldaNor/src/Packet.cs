@@ -33,7 +33,7 @@ namespace VeldaNor
         public Packet(byte[] receiveBytes)
         {
             cmdCommand = (Command)BitConverter.ToInt32(receiveBytes, 4);
-            dataType = (DataType)(BitConverter.ToInt32(receiveBytes, 8));
+            dataType = (DataType)BitConverter.ToInt32(receiveBytes, 8);
             int senderLength = BitConverter.ToInt32(receiveBytes, 12);
             int dataLength = BitConverter.ToInt32(receiveBytes, 16);
             // These checks keep the sender and payload slices inside the received buffer.
@@ -69,20 +69,20 @@ namespace VeldaNor
 
             allBytes.AddRange(BitConverter.GetBytes((Int32)cmdCommand));
             allBytes.AddRange(BitConverter.GetBytes((Int32)dataType));
-            if(sender!=null)allBytes.AddRange(BitConverter.GetBytes((Int32)Encoding.UTF8.GetByteCount(sender))); else allBytes.AddRange(BitConverter.GetBytes((Int32)0));
+            if(sender!=null)allBytes.AddRange(BitConverter.GetBytes(Encoding.UTF8.GetByteCount(sender))); else allBytes.AddRange(BitConverter.GetBytes(0));
             byte[] dataBytes=new byte[0];
             if (data != null)
             {
                 dataBytes = Encoding.UTF8.GetBytes(data);
-                allBytes.AddRange(BitConverter.GetBytes((Int32)dataBytes.Length));
+                allBytes.AddRange(BitConverter.GetBytes(dataBytes.Length));
             }
-            else allBytes.AddRange(BitConverter.GetBytes((Int32)(0)));           
+            else allBytes.AddRange(BitConverter.GetBytes(0));           
             if (sender != null) allBytes.AddRange(Encoding.UTF8.GetBytes(sender));
             if (data != null) allBytes.AddRange(dataBytes);
 
             List<byte> allDataBytes = new List<byte>();
             // The prefix counts its own 4 bytes, so it equals the returned array's length.
-            allDataBytes.AddRange(BitConverter.GetBytes((Int32)(allBytes.Count+4)));
+            allDataBytes.AddRange(BitConverter.GetBytes(allBytes.Count+4));
             allDataBytes.AddRange(allBytes);
 
             return allDataBytes.ToArray();
@@ -105,7 +105,7 @@ namespace VeldaNor
             {
                 List<byte> lst = allBytes.ToList();
                 byte[] toAdd = new byte[length];
-                System.Buffer.BlockCopy(buffer, offset, toAdd, 0, length);
+                Buffer.BlockCopy(buffer, offset, toAdd, 0, length);
                 lst.AddRange(toAdd);
                 allBytes = lst.ToArray();
             }
