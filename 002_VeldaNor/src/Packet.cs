@@ -97,7 +97,7 @@ namespace VeldaNor
         public bool isDirect = false;
         public byte[] allBytes = new byte[0];
         public int packetSize = 0;
-        public List<byte> recevedbytes = new List<byte>();
+        public List<byte> receivedBytes = new List<byte>();
 
         public void appendBytes(int length, int offset = 0)
         {
